@@ -11,7 +11,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.Windows.AppLifecycle;
 using Mode.Metrics.Windows;
-using Windows.System;
+using VirtualKey = Windows.System.VirtualKey;
 
 namespace Mode.Metrics.WinUI;
 
