@@ -20,6 +20,7 @@ internal static class WinUICapture
     private static ModeClient? client;
     private static WinUIPlatform? platform;
     private static readonly HashSet<Window> windows = new();
+    private static readonly HashSet<Window> closed = new();
 
     internal static void Install(ModeClient c, WinUIPlatform p)
     {
@@ -97,7 +98,7 @@ internal static class WinUICapture
 
     private static void Hook(Window w)
     {
-        if (client is null || !windows.Add(w)) return;
+        if (client is null || closed.Contains(w) || !windows.Add(w)) return;
         ModeClient c = client;
 
         w.Activated += (_, e) => Guard(() =>
@@ -115,6 +116,7 @@ internal static class WinUICapture
         w.Closed += (_, _) => Guard(() =>
         {
             windows.Remove(w);
+            closed.Add(w);
             c.WindowClosed(w, Id(w));
             if (windows.Count == 0 && others.Count == 0) c.Quit();
         });
@@ -162,12 +164,12 @@ internal static class WinUICapture
         FindFrames(root);
     }
 
-    // The topmost UIElement above the element in the visual tree.
+    // The topmost UIElement above the element in the visual tree, stopping at its XamlRoot's content.
     private static UIElement Top(UIElement element)
     {
         UIElement top = element;
         DependencyObject? parent = VisualTreeHelper.GetParent(element);
-        while (parent is not null)
+        while (parent is not null && top != element.XamlRoot?.Content)
         {
             if (parent is UIElement e) top = e;
             parent = VisualTreeHelper.GetParent(parent);
