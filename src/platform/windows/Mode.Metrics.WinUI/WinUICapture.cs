@@ -168,8 +168,9 @@ internal static class WinUICapture
     private static UIElement Top(UIElement element)
     {
         UIElement top = element;
+        UIElement? content = element.XamlRoot?.Content;
         DependencyObject? parent = VisualTreeHelper.GetParent(element);
-        while (parent is not null && top != element.XamlRoot?.Content)
+        while (parent is not null && top != content)
         {
             if (parent is UIElement e) top = e;
             parent = VisualTreeHelper.GetParent(parent);
