@@ -64,7 +64,7 @@ internal static class WinUICapture
     }
 
     // App-owned windows are the fields of `Application` subclasses; reflect over those since windows
-    // appear as auto property backing fields (`<Spark>k__BackingField`).
+    // appear as auto property backing fields (`<MainWindow>k__BackingField`).
     private static void Discover()
     {
         Application app = Application.Current;
@@ -144,7 +144,7 @@ internal static class WinUICapture
     private static readonly Dictionary<XamlRoot, object> owners = new();
     private static readonly HashSet<object> others = new(ReferenceEqualityComparer.Instance);
 
-    // Which app object a XamlRoot's content belongs to: a Window or an OtherSurface.
+    // Which app object a XamlRoot's content belongs to: a Window, or for any other surface its content.
     private static object? OwnerOf(UIElement element)
     {
         return element.XamlRoot is { } root && owners.TryGetValue(root, out var owner) ? owner : null;
