@@ -432,7 +432,7 @@ internal static class WinUICapture
         if (!string.IsNullOrWhiteSpace(e.Name)) return true;
         if (e is ContentPresenter or Border or ScrollViewer or ItemsPresenter or ItemsStackPanel
             or ItemsWrapGrid or VirtualizingStackPanel) return false;
-        return e is Panel or Page or UserControl or Microsoft.UI.Xaml.Controls.Frame or ItemsControl
+        return e is Panel or Page or UserControl or Frame or ItemsControl
             or SelectorItem or ContentDialog or NavigationView or TabView;
     }
 
